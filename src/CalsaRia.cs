@@ -397,7 +397,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 					break;
 				}
 		}
-		if (Kind == CoopKind.Jewelry && !opened && CoopValue.Ready(value)
+		if (Kind == CoopKind.Box && !opened && CoopValue.Ready(value)
 			&& box.TryOpen(CoopValue.Current(value), CoopValue.Original(value))) {
 			opened = true;
 			openedAt = Now;
@@ -533,7 +533,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 	}
 
 	private void AnimateBox() {
-		if (Kind != CoopKind.Jewelry || !opened)
+		if (Kind != CoopKind.Box || !opened)
 			return;
 		float elapsed = (float)Math.Max(0, Now - openedAt);
 		// Damped oscillation: 0 at t = 0, then it overshoots 1 and settles. The lid angle is

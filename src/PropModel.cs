@@ -36,7 +36,7 @@ internal sealed class PropModel
     /// list per material, holding 0–190000 indices in multiples of 3. Any value outside these
     /// ranges throws InvalidDataException.
     /// </summary>
-    internal static PropModel Load(string folder, bool lantern,
+    internal static PropModel Load(string folder, bool lantern = false,
         string textureFolder = null)
     {
         // Textures come from textureFolder when given, otherwise from the model folder.
