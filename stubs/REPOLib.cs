@@ -18,15 +18,16 @@ namespace REPOLib.Modules
 
     public static class NetworkPrefabs
     {
-        internal static readonly Dictionary<string, PrefabRef> Registered = new();
+        private static readonly Dictionary<string, PrefabRef> registered = new();
+        public static IReadOnlyDictionary<string, PrefabRef> Registered => registered;
 
-        static NetworkPrefabs() => EngineLoop.Cleared += () => { Registered.Clear(); Valuables.Clear(); };
+        static NetworkPrefabs() => EngineLoop.Cleared += () => { registered.Clear(); Valuables.Clear(); };
 
         /// <summary>Null for a null prefab or an id already taken.</summary>
         public static PrefabRef RegisterNetworkPrefab(string id, GameObject prefab)
         {
-            if (prefab == null || Registered.ContainsKey(id)) return null;
-            return Registered[id] = new PrefabRef { PrefabName = id, Prefab = prefab };
+            if (prefab == null || registered.ContainsKey(id)) return null;
+            return registered[id] = new PrefabRef { PrefabName = id, Prefab = prefab };
         }
     }
 
