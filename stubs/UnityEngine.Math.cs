@@ -273,6 +273,8 @@ public struct Bounds
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
     public void Expand(float amount) => extents += Vector3.one * (amount * .5f);
+    public bool Contains(Vector3 point) =>
+        point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
     public bool Intersects(Bounds other) =>
         min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y
         && min.z <= other.max.z && max.z >= other.min.z;
