@@ -26,7 +26,6 @@ namespace BepInEx
     /// <summary>What the loader knows of a plug-in; the loader may point Location elsewhere.</summary>
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; set; }
     }
 
@@ -35,7 +34,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata?.Name ?? GetType().Name);
         }
 
@@ -53,7 +52,6 @@ namespace BepInEx.Logging
         public string SourceName { get; } = sourceName;
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine.Events;
 
 public class Value : ScriptableObject { public float valueMin, valueMax; }
 public class PhysAttribute : ScriptableObject { public float mass; }
-public class Durability : ScriptableObject { public float fragility, durability; }
+public class Durability : ScriptableObject { }
 public class PhysAudio : ScriptableObject { }
 
 public class ValuableVolume : MonoBehaviour
@@ -91,7 +91,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
 
 public sealed class Sound
 {
-    public AudioClip[] Sounds = new AudioClip[0];
     public int Plays { get; private set; }
     public void Play(Vector3 position) => Plays++;
 }
@@ -174,7 +173,7 @@ internal static class NativeValuables
         grab.AddComponent<BoxCollider>().size = new Vector3(.2f, .2f, .2f);
         grab.AddComponent<PhysGrabObjectCollider>();
         if (path.EndsWith("cube ball"))
-            template.AddComponent<ValuableCubeBall>().bounceSound = new Sound { Sounds = new[] { AudioClip.Create("cube ball bounce", 4800, 1, 48000, false) } };
+            template.AddComponent<ValuableCubeBall>().bounceSound = new Sound();
         return loaded[path] = template;
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvArray.Clone(); set => uvArray = (Vector2[])value.Clone(); }
         public Vector4[] tangents { get => (Vector4[])tangentArray.Clone(); set => tangentArray = (Vector4[])value.Clone(); }
-        public int vertexCount => vertexArray.Length;
         public int[] triangles
         {
             get => submeshes.SelectMany(s => s).ToArray();
@@ -33,7 +32,6 @@ namespace UnityEngine
             get => submeshes.Count;
             set { while (submeshes.Count < value) submeshes.Add(Array.Empty<int>()); submeshes.RemoveRange(value, submeshes.Count - value); }
         }
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
 
         public void SetTriangles(IEnumerable<int> indices, int submesh, bool calculateBounds = true)
         {

@@ -48,7 +48,6 @@ public struct Vector2 : IEquatable<Vector2>
     public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
     public override bool Equals(object other) => other is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -74,7 +73,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v * (max / v.magnitude) : v;
@@ -220,7 +218,6 @@ public struct Matrix4x4
 {
     private readonly float[] m;
     private Matrix4x4(float[] values) { m = values; }
-    public float this[int row, int column] => m[row * 4 + column];
 
     public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
     {
@@ -255,7 +252,6 @@ public struct Matrix4x4
         return new Matrix4x4(t);
     }
 
-    public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m[3], m[7], m[11]);
     public Vector3 MultiplyVector(Vector3 v) => new(
         m[0] * v.x + m[1] * v.y + m[2] * v.z,
         m[4] * v.x + m[5] * v.y + m[6] * v.z,
@@ -286,7 +282,6 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
     public static implicit operator Color32(Color c) => new(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
