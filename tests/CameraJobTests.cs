@@ -8,29 +8,11 @@ public class CameraJobTests
 {
     private const string Photo = "Briririx Instant Photo(Clone)";
 
-    /// <summary>A player as the game builds one: an avatar whose visuals hold a head and a mesh.</summary>
-    private static PlayerAvatar Player()
-    {
-        var avatar = new GameObject("Player").AddComponent<PlayerAvatar>();
-        avatar.transform.position = new Vector3(10, 0, 10);
-        var visuals = new GameObject("Player Visuals").AddComponent<PlayerAvatarVisuals>();
-        visuals.transform.SetParent(avatar.transform, false);
-        avatar.playerAvatarVisuals = visuals;
-        visuals.headLookAtTransform = new GameObject("Head").transform;
-        visuals.headLookAtTransform.SetParent(visuals.transform, false);
-        visuals.headLookAtTransform.localPosition = Vector3.up * 1.5f;
-        var body = new GameObject("Body");
-        body.transform.SetParent(visuals.transform, false);
-        body.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
-        body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-        return avatar;
-    }
-
     private static GameObject CarriedCamera(out PhysGrabber hand)
     {
         GameObject camera = Host.Spawn("Briririx Instant Camera", new Vector3(-3, 0, -3));
         hand = Host.Grab(camera, camera.transform.position);
-        hand.playerAvatar = Player();
+        hand.playerAvatar = Host.Player();
         Host.Frames(1);
         return camera;
     }

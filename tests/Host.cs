@@ -77,6 +77,24 @@ internal static class Host
         return grabber;
     }
 
+    /// <summary>A player as the game builds one: an avatar whose visuals hold a head and a mesh.</summary>
+    internal static PlayerAvatar Player()
+    {
+        var avatar = new GameObject("Player").AddComponent<PlayerAvatar>();
+        avatar.transform.position = new Vector3(10, 0, 10);
+        var visuals = new GameObject("Player Visuals").AddComponent<PlayerAvatarVisuals>();
+        visuals.transform.SetParent(avatar.transform, false);
+        avatar.playerAvatarVisuals = visuals;
+        visuals.headLookAtTransform = new GameObject("Head").transform;
+        visuals.headLookAtTransform.SetParent(visuals.transform, false);
+        visuals.headLookAtTransform.localPosition = Vector3.up * 1.5f;
+        var body = new GameObject("Body");
+        body.transform.SetParent(visuals.transform, false);
+        body.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, triangles = new[] { 0, 1, 2 } };
+        body.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        return avatar;
+    }
+
     internal static float Value(GameObject item) => CoopValue.Current(item.GetComponent<ValuableObject>());
 
     internal static void Break(GameObject item, float valueLost, bool loseValue = true) =>

@@ -118,12 +118,7 @@ public class MultiplayerTests
         Host.Start();
         PhotonNetwork.JoinRoom(Master, Master);
         GameObject camera = Host.Spawn("Briririx Instant Camera");
-        var avatar = new GameObject("Player").AddComponent<PlayerAvatar>();
-        avatar.playerAvatarVisuals = new GameObject("Visuals").AddComponent<PlayerAvatarVisuals>();
-        avatar.playerAvatarVisuals.headLookAtTransform = avatar.transform;
-        avatar.playerAvatarVisuals.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.up, Vector3.right } };
-        avatar.playerAvatarVisuals.gameObject.AddComponent<MeshRenderer>();
-        Host.Grab(camera, camera.transform.position).playerAvatar = avatar;
+        Host.Grab(camera, camera.transform.position).playerAvatar = Host.Player();
         Host.Frames(1);
         Host.Break(camera, 1);
         Host.Frames(1);
