@@ -38,19 +38,7 @@ namespace UnityEngine
         internal abstract Bounds LocalBounds { get; }
 
         /// <summary>The world-space box around the collider's shape.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds local = LocalBounds, world = new(transform.TransformPoint(local.min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    world.Encapsulate(transform.TransformPoint(new Vector3(
-                        (i & 1) != 0 ? local.max.x : local.min.x,
-                        (i & 2) != 0 ? local.max.y : local.min.y,
-                        (i & 4) != 0 ? local.max.z : local.min.z)));
-                return world;
-            }
-        }
+        public Bounds bounds => Physics.Around(LocalBounds, transform.TransformPoint);
     }
 
     public sealed class BoxCollider : Collider
@@ -91,18 +79,25 @@ namespace UnityEngine
 
     public static class Physics
     {
+        /// <summary>The axis-aligned box around a box's eight corners once they are mapped.</summary>
+        internal static Bounds Around(Bounds local, System.Func<Vector3, Vector3> map)
+        {
+            Bounds result = new(map(local.min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+                result.Encapsulate(map(new Vector3(
+                    (i & 1) != 0 ? local.max.x : local.min.x,
+                    (i & 2) != 0 ? local.max.y : local.min.y,
+                    (i & 4) != 0 ? local.max.z : local.min.z)));
+            return result;
+        }
+
         public static Vector3 gravity = new(0, -9.81f, 0);
 
         /// <summary>Every enabled collider in the active scene whose world bounds meet the box's.</summary>
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + orientation * new Vector3(
-                    (i & 1) != 0 ? halfExtents.x : -halfExtents.x,
-                    (i & 2) != 0 ? halfExtents.y : -halfExtents.y,
-                    (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
+            Bounds box = Around(new Bounds(Vector3.zero, halfExtents * 2), p => center + orientation * p);
             return Scene.Objects.Where(o => !o.destroyed && o.activeInHierarchy && (layerMask & (1 << o.layer)) != 0)
                 .SelectMany(o => o.components.OfType<Collider>())
                 .Where(c => c.enabled && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) && c.bounds.Intersects(box))
