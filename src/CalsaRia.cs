@@ -495,7 +495,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 			return;
 		PhotonNetwork.RemoveBufferedRPCs(photonView.ViewID, nameof(CoopStateRPC), null);
 		// Every send carries a higher serial, and receivers drop older or repeated ones.
-		photonView.RPC(nameof(CoopStateRPC), RpcTarget.All, ++revision,
+		photonView.RPC(nameof(CoopStateRPC), RpcTarget.AllBuffered, ++revision,
 			CoopValue.Current(value), opened, openedAt, left, right, PrintedAt, LastSpillAt);
 	}
 

@@ -29,7 +29,7 @@ public class MultiplayerTests
         view.ViewID = id;
         for (int frame = 0; frame < 13 && Sent("CoopStateRPC").Length == 0; frame++) Host.Frames(1);
         SentMessage state = Sent("CoopStateRPC").Single();
-        Assert.Equal((id, "All"), (state.ViewID, state.Target));
+        Assert.Equal((id, "AllBuffered"), (state.ViewID, state.Target));
         Assert.Equal(1, state.Data[0]);
         Assert.Equal(Host.Value(box), state.Data[1]);
         Assert.Equal(true, state.Data[2]);
@@ -37,14 +37,16 @@ public class MultiplayerTests
         Host.Frames(2);
         Assert.Single(Sent("CoopStateRPC"));
         Host.Frames(12);
-        Assert.Equal(2, Sent("CoopStateRPC").Last().Data[0]);
+        // Only the latest state stays buffered for a player who joins later.
+        Assert.Equal(2, Sent("CoopStateRPC").Single(m => m.Buffered).Data[0]);
+        Assert.Single(Sent("CoopStateRPC"));
 
         PhotonNetwork.JoinRoom(Client, Master);
         // The state arrives before the copy has its own value.
         GameObject copy = Valuables.SpawnValuable(Valuables.RegisteredValuables.Single(v => v.Prefab.Prefab.name == "Briririx Boo Box").Prefab,
             Vector3.one * 20, Quaternion.identity);
         var coop = copy.GetComponent<CoopValuable>();
-        PhotonNetwork.DeliverRPC(copy.GetComponent<PhotonView>(), "CoopStateRPC", Master, Sent("CoopStateRPC").Last().Data);
+        PhotonNetwork.DeliverRPC(copy.GetComponent<PhotonView>(), "CoopStateRPC", Master, Sent("CoopStateRPC").Single().Data);
         Host.Frames(60);
         Assert.True(coop.BoxOpened);
         Assert.Equal(box.GetComponent<CoopValuable>().BoxOpenedAt, coop.BoxOpenedAt);
