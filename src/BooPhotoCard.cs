@@ -42,7 +42,6 @@ public sealed class BooPhotoCard : MonoBehaviourPun
         ApplyImage(jpeg);
         if (SemiFunc.IsMultiplayer())
             photonView.RPC(nameof(InitializePhotoRPC), RpcTarget.OthersBuffered, jpeg);
-        CoopValue.InitializePhoto(GetComponent<ValuableObject>());
     }
 
     [PunRPC]
