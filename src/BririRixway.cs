@@ -62,6 +62,8 @@ internal sealed class BririRixway : MonoBehaviour
         pillowLeft = pillowRight = pillowLeftSpeed = pillowRightSpeed = Vector3.zero;
         previousPillowLeft = previousPillowRight = drawnPillowLeft = drawnPillowRight = Vector3.zero;
         pillowRotationSampled = false;
+        // The rest draw below drops the flex bend, so the next LateUpdate draws it again.
+        drawnFlexRevision = -1;
         // Puts the mesh back in its rest pose if it was ever drawn.
         sheet?.Draw(Vector2.zero);
     }
