@@ -79,7 +79,9 @@ internal sealed partial class PillowFlex : MonoBehaviour
         }
 
         float dt = Time.fixedDeltaTime;
-        // A kinematic body's velocity is taken from its position change over one fixed step.
+        // A kinematic body's velocity is taken from its position change over one fixed step. The
+        // first step after enabling has no previous position, so its velocity is zero.
+        if (!sampled) lastPosition = body.position;
         Vector3 velocity = body.isKinematic
             ? (body.position - lastPosition) / dt
             : body.linearVelocity;
