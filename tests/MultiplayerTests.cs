@@ -38,15 +38,15 @@ public class MultiplayerTests
         Assert.Single(Sent("CoopStateRPC"));
         Host.Frames(12);
         // Only the latest state stays buffered for a player who joins later.
-        Assert.Equal(2, Sent("CoopStateRPC").Single(m => m.Buffered).Data[0]);
-        Assert.Single(Sent("CoopStateRPC"));
+        SentMessage latest = Sent("CoopStateRPC").Single();
+        Assert.Equal((2, true), (latest.Data[0], latest.Buffered));
 
         PhotonNetwork.JoinRoom(Client, Master);
         // The state arrives before the copy has its own value.
         GameObject copy = Valuables.SpawnValuable(Valuables.RegisteredValuables.Single(v => v.Prefab.Prefab.name == "Briririx Boo Box").Prefab,
             Vector3.one * 20, Quaternion.identity);
         var coop = copy.GetComponent<CoopValuable>();
-        PhotonNetwork.DeliverRPC(copy.GetComponent<PhotonView>(), "CoopStateRPC", Master, Sent("CoopStateRPC").Single().Data);
+        PhotonNetwork.DeliverRPC(copy.GetComponent<PhotonView>(), "CoopStateRPC", Master, latest.Data);
         Host.Frames(60);
         Assert.True(coop.BoxOpened);
         Assert.Equal(box.GetComponent<CoopValuable>().BoxOpenedAt, coop.BoxOpenedAt);
