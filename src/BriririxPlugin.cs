@@ -215,7 +215,7 @@ public sealed class BriririxPlugin : BaseUnityPlugin
             if (exemplar.physAttributePreset.mass < 3f)
                 throw new System.IO.InvalidDataException("The native heavy preset is too light for Briririx.");
             root.AddComponent<DamageCue>();
-            root.AddComponent<BririRixway>();
+            root.AddComponent<BriririxSway>();
         }
         else if (prop.Asset == "03-hive-radio")
         {

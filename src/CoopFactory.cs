@@ -226,7 +226,7 @@ internal static class CoopFactory
     if (coop.Kind == CoopKind.Pillow)
     {
       prefab.AddComponent<PillowFlex>();
-      prefab.AddComponent<BririRixway>().UsePillowProfile();
+      prefab.AddComponent<BriririxSway>().UsePillowProfile();
     }
   }
 

@@ -321,7 +321,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 	private ValuableObject value;
 	private PhysGrabObject grab;
 	private CoopFeedback feedback;
-	private BririRixway sheetSway;
+	private BriririxSway sheetSway;
 	private PlayerAvatar lastCarrier;
 	private readonly BooBoxGate box=new();
 	private readonly PhotoBudget photos=new();
@@ -351,7 +351,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 		grab = GetComponent<PhysGrabObject>();
 		feedback = GetComponent<CoopFeedback>();
 		if (Kind == CoopKind.Pillow)
-			sheetSway = GetComponent<BririRixway>();
+			sheetSway = GetComponent<BriririxSway>();
 		if (Lid)
 			lidClosed = Lid.localRotation;
 		if (PopBee) {

@@ -329,7 +329,7 @@ internal static class DamageCuePatch
         if (loss <= 0f) return;
         __state.Cue.PlayAt(__state.Position);
         // The Unity bool check skips a cue destroyed since the prefix.
-        if (__state.Cue && __state.Cue.TryGetComponent(out BririRixway sway))
+        if (__state.Cue && __state.Cue.TryGetComponent(out BriririxSway sway))
             sway.OnDurabilityLost(__state.Contact, loss / Mathf.Max(1f, __state.Before));
     }
 }

@@ -24,7 +24,7 @@ public class StartTests
         Assert.NotNull(Prefab("Briririx Hive Radio").GetComponent<RadioCue>());
         GameObject statue = Prefab("Briririx Cast Iron Boo-Bee");
         Assert.NotNull(statue.GetComponent<DamageCue>());
-        Assert.NotNull(statue.GetComponent<BririRixway>());
+        Assert.NotNull(statue.GetComponent<BriririxSway>());
     }
 
     [Fact]

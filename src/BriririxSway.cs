@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace CalsaRia;
 
-internal sealed class BririRixway : MonoBehaviour
+internal sealed class BriririxSway : MonoBehaviour
 {
     [SerializeField] bool pillow;
     private SheetSwayShape shape;
