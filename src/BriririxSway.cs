@@ -280,8 +280,8 @@ internal sealed class BriririxSway : MonoBehaviour
         var t = (Time.time - Time.fixedTime) / Time.fixedDeltaTime;
         if (pillow)
         {
-            var left = Vector3.Lerp(previousPillowLeft, pillowLeft, t) * 1.25f;
-            var right = Vector3.Lerp(previousPillowRight, pillowRight, t) * 1.25f;
+            var left = Vector3.Lerp(previousPillowLeft, pillowLeft, t) * PillowBreastMotion.VisualMultiplier;
+            var right = Vector3.Lerp(previousPillowRight, pillowRight, t) * PillowBreastMotion.VisualMultiplier;
             var flexChanged = (bool)flex && flex.Revision != drawnFlexRevision;
             // Nothing is redrawn while pose and flex are unchanged.
             if (left.Equals(drawnPillowLeft) && right.Equals(drawnPillowRight) && !flexChanged) return;
@@ -296,7 +296,7 @@ internal sealed class BriririxSway : MonoBehaviour
             return;
         }
 
-        var interpolated = Vector2.Lerp(previousOffset, offset, t) * 1.35f;
+        var interpolated = Vector2.Lerp(previousOffset, offset, t) * SheetSwayShape.VisualMultiplier;
         var gripChanged = (bool)flex && flex.Revision != drawnFlexRevision;
         if (interpolated.Equals(drawnOffset) && !gripChanged) return;
         // Changes under 1e-9 squared are skipped, but a return to exactly zero is always drawn so

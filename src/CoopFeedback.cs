@@ -120,7 +120,7 @@ public sealed class CoopFeedback : MonoBehaviour
   internal void ImpactMedium() => ThroneImpact(0.65f);
   internal void ImpactHeavy() => ThroneImpact(1f);
   private void ThroneImpact(float strength)
-  { React(strength); ValuableNoise.Report(transform.position, 5f); }
+  { React(strength); ValuableNoise.Report(transform.position, ValuableNoise.ThroneBounceRadius); }
   internal void React(float strength)
   { reactionAt = Time.time; reactionStrength = Mathf.Clamp01(strength); }
 

@@ -403,7 +403,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 			openedAt = Now;
 			dirty = true;
 			Publish();
-			ValuableNoise.Report(transform.position, 9);
+			ValuableNoise.Report(transform.position, ValuableNoise.BoxRadius);
 		}
 		if (Kind == CoopKind.Bidons && Cups.Length == 2 && CoopValue.Ready(value)) {
 			float spilled = CupMath.Spill(ref left, Cups[0].Capacity(), Time.deltaTime)
@@ -436,7 +436,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 				AudioSource audio = SpatialAudio.Add(source, voiceClip, .6f, 15);
 				audio.Play();
 				Destroy(source, voiceClip.length + .1f);
-				ValuableNoise.Report(contact, 10);
+				ValuableNoise.Report(contact, ValuableNoise.PillowRadius);
 			}
 		}
 		if (!SemiFunc.IsMasterClientOrSingleplayer())
@@ -473,7 +473,7 @@ public sealed class CoopValuable : MonoBehaviourPun {
 			printPending = false;
 		}
 		if (printed)
-			ValuableNoise.Report(transform.position, 6);
+			ValuableNoise.Report(transform.position, ValuableNoise.CameraRadius);
 	}
 
 	private void OnDisable() {

@@ -198,7 +198,7 @@ public sealed class RadioCue : MonoBehaviour
                     NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
         }
         if (grabbed && source.isPlaying)
-            ValuableNoise.ReportPeriodically(source.transform.position, 8f, ref nextNoiseAt);
+            ValuableNoise.ReportPeriodically(source.transform.position, ValuableNoise.RadioRadius, ref nextNoiseAt);
     }
 
     private void Apply(bool grabbed, double elapsed)
@@ -256,7 +256,7 @@ public sealed class DamageCue : MonoBehaviour
         previous.Play();
         // The extra 0.1 s keeps the object alive until playback has finished.
         Destroy(sound, BriririxPlugin.BeeTrack.length + .1f);
-        ValuableNoise.Report(position, 12f);
+        ValuableNoise.Report(position, ValuableNoise.StatueRadius);
     }
 }
 
