@@ -326,7 +326,7 @@ internal static class CoopFactory
     // Expand grows the size, so 0.02 adds 0.01 on each side.
     photoClearance.Expand(0.02f);
     ConfigureBounds(prefab, bounds, impactCenter, impactCenter);
-    CoopValue.SetInitialOverride(prefab.GetComponent<ValuableObject>(), 600);
+    CoopValue.SetInitialOverride(prefab.GetComponent<ValuableObject>(), PhotoBudget.Price);
     var attributes = UnityEngine.Object.Instantiate(
       prefab.GetComponent<ValuableObject>().physAttributePreset);
     attributes.mass = 0.15f;

@@ -270,7 +270,7 @@ internal static class CoopValue
 	}
 	internal static void InitializePhoto(ValuableObject value) {
 		// The override must be in place before DollarValueSetLogic runs.
-		OverrideField(value) = 600;
+		OverrideField(value) = PhotoBudget.Price;
 		value.DollarValueSetLogic();
 	}
 }
