@@ -282,7 +282,7 @@ internal sealed class BriririxSway : MonoBehaviour
         {
             var left = Vector3.Lerp(previousPillowLeft, pillowLeft, t) * PillowBreastMotion.VisualMultiplier;
             var right = Vector3.Lerp(previousPillowRight, pillowRight, t) * PillowBreastMotion.VisualMultiplier;
-            var flexChanged = (bool)flex && flex.Revision != drawnFlexRevision;
+            var flexChanged = flex && flex.Revision != drawnFlexRevision;
             // Nothing is redrawn while pose and flex are unchanged.
             if (left.Equals(drawnPillowLeft) && right.Equals(drawnPillowRight) && !flexChanged) return;
             // The mesh copy is made on first draw; Single throws unless the visuals hold exactly
@@ -297,7 +297,7 @@ internal sealed class BriririxSway : MonoBehaviour
         }
 
         var interpolated = Vector2.Lerp(previousOffset, offset, t) * SheetSwayShape.VisualMultiplier;
-        var gripChanged = (bool)flex && flex.Revision != drawnFlexRevision;
+        var gripChanged = flex && flex.Revision != drawnFlexRevision;
         if (interpolated.Equals(drawnOffset) && !gripChanged) return;
         // Changes under 1e-9 squared are skipped, but a return to exactly zero is always drawn so
         // the rest pose is exact.
@@ -376,11 +376,7 @@ internal sealed class BriririxSway : MonoBehaviour
                     Apply(i, pose.x * leftWeights[i] + pose.y * rightWeights[i], bend);
             }
             else foreach (var vertex in region)
-            {
-                var i = vertex.Index;
-                var field = pose.x * vertex.Left + pose.y * vertex.Right;
-                Apply(i, field);
-            }
+                Apply(vertex.Index, pose.x * vertex.Left + pose.y * vertex.Right);
             mesh.vertices = points;
             mesh.normals = normals;
             mesh.tangents = tangents;

@@ -158,11 +158,10 @@ public sealed class CoopFeedback : MonoBehaviour
         flashMaterial!.SetColor("_EmissionColor",
           Color.white * (16f * phase));
       }
-      var elapsedPhoto = elapsed;
       // A 110 rad/s shake under a sine envelope over 0.95 s, peaking at 1.5 mm.
-      var photoOffset = elapsedPhoto >= 0 && elapsedPhoto < 0.95f ?
-        Mathf.Sin(elapsedPhoto * 110f) * 0.0015f *
-        Mathf.Sin(elapsedPhoto * Mathf.PI / 0.95f) : 0f;
+      var photoOffset = elapsed >= 0 && elapsed < 0.95f ?
+        Mathf.Sin(elapsed * 110f) * 0.0015f *
+        Mathf.Sin(elapsed * Mathf.PI / 0.95f) : 0f;
       visuals.localPosition = restPosition + Vector3.forward * photoOffset;
     }
     if (owner.Kind == CoopKind.Throne || owner.Kind == CoopKind.Pillow)
