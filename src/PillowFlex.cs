@@ -6,10 +6,6 @@ namespace CalsaRia;
 
 internal sealed partial class PillowFlex : MonoBehaviour
 {
-    /// <summary>
-    /// Local bend state. The FixedUpdate local named velocity hides the bend-velocity field, so
-    /// there the field is reached only as this.velocity.
-    /// </summary>
     private Rigidbody body;
     private PhysGrabObject grab;
     private Transform visuals, hitboxes;
@@ -18,7 +14,7 @@ internal sealed partial class PillowFlex : MonoBehaviour
     private Vector3 visualOrigin;
     private Vector3 roomSize, roomCenter;
     private Vector3 lastPosition;
-    private Vector3 lastVelocity, bend, velocity;
+    private Vector3 lastVelocity, bend, bendVelocity;
     private float supportA, supportB, minGripHeight, maxGripHeight;
     private bool twoSupports, sampled;
     private readonly List<HullPose> hulls = new();
@@ -113,7 +109,7 @@ internal sealed partial class PillowFlex : MonoBehaviour
         }
 
         Vector3 previous = bend;
-        PillowBendShape.Advance(ref bend, ref this.velocity, target, dt);
+        PillowBendShape.Advance(ref bend, ref bendVelocity, target, dt);
         // While ungripped and settled at zero, Shape and Revision are left untouched.
         if (bend == Vector3.zero && previous == Vector3.zero && gripCount == 0) return;
         Shape = new PillowBendShape(bend, supportA, supportB, twoSupports);
@@ -128,14 +124,14 @@ internal sealed partial class PillowFlex : MonoBehaviour
         Vector3 localImpact = Quaternion.Inverse(body.rotation) * collision.relativeVelocity;
         // An impact adds 8% of the local relative velocity to the bend velocity, capped at 0.5. A
         // 10 m/s hit gives 0.5, not 0.8.
-        velocity += Vector3.ClampMagnitude(localImpact * .08f, .5f);
+        bendVelocity += Vector3.ClampMagnitude(localImpact * .08f, .5f);
     }
 
     private void OnDisable()
     {
         // Everything returns to the rest pose captured in Awake. Clearing sampled makes the next
         // step skip acceleration.
-        bend = velocity = Vector3.zero;
+        bend = bendVelocity = Vector3.zero;
         Shape = default;
         Revision++;
         sampled = false;
