@@ -52,12 +52,12 @@ internal static class AvatarPhoto
                 // scale.
                 child.transform.localScale = renderer.transform.lossyScale;
                 child.AddComponent<MeshFilter>().sharedMesh = mesh;
-                var child_renderer = child.AddComponent<MeshRenderer>();
-                child_renderer.sharedMaterials = renderer.sharedMaterials;
-                child_renderer.shadowCastingMode = ShadowCastingMode.On;
+                var childRenderer = child.AddComponent<MeshRenderer>();
+                childRenderer.sharedMaterials = renderer.sharedMaterials;
+                childRenderer.shadowCastingMode = ShadowCastingMode.On;
                 // Per-renderer property overrides are copied so the copy looks like the original.
                 var block = new MaterialPropertyBlock(); renderer.GetPropertyBlock(block);
-                child_renderer.SetPropertyBlock(block);
+                childRenderer.SetPropertyBlock(block);
                 copied++;
             }
             if (copied == 0) throw new InvalidOperationException("Avatar portrait contains no usable mesh.");

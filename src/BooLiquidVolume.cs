@@ -134,9 +134,9 @@ public sealed class BooLiquidVolume : MonoBehaviour
 
     private Vector3 LocalUp()
     {
-        Matrix4x4 localToWorld = transform.localToWorldMatrix.transpose; // inverse rotation for this TRS.
+        Matrix4x4 worldToLocal = transform.localToWorldMatrix.transpose; // inverse rotation for this TRS.
         // This is world up in cup-local space, so (0, 1, 0) means the cup is upright.
-        return localToWorld.MultiplyVector(Vector3.up).normalized;
+        return worldToLocal.MultiplyVector(Vector3.up).normalized;
     }
 
     private void AddFace(IReadOnlyList<Vector3> face)

@@ -236,8 +236,8 @@ internal sealed class BriririxSway : MonoBehaviour
         var tug = pillow ? 0.35f : 1.35f;
         if (!continuous || velocity.sqrMagnitude < movement * movement ||
             acceleration.sqrMagnitude < tug * tug) return Vector2.zero;
-        var change2 = local * Vector3.ClampMagnitude(acceleration, 5f) * 0.55f;
-        return new Vector2(VerticalKick(change2, -0.7f), VerticalKick(change2, 0.7f));
+        var localChange = local * Vector3.ClampMagnitude(acceleration, 5f) * 0.55f;
+        return new Vector2(VerticalKick(localChange, -0.7f), VerticalKick(localChange, 0.7f));
     }
 
     /// <summary>

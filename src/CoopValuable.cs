@@ -106,10 +106,10 @@ internal readonly struct PillowBendShape {
 		movedNormal = (across * Vector3.Dot(normal, direction)
 			+ side * Vector3.Dot(normal, side)
 			+ axial * (normal.y / normalSpan)).normalized;
-		Vector3 direction3 = new Vector3(tangent.x, tangent.y, tangent.z);
-		Vector3 movedDirection = (across * Vector3.Dot(direction3, direction)
-			+ side * Vector3.Dot(direction3, side)
-			+ axial * (direction3.y * normalSpan)).normalized;
+		Vector3 tangentDirection = new Vector3(tangent.x, tangent.y, tangent.z);
+		Vector3 movedDirection = (across * Vector3.Dot(tangentDirection, direction)
+			+ side * Vector3.Dot(tangentDirection, side)
+			+ axial * (tangentDirection.y * normalSpan)).normalized;
 		movedTangent = new Vector4(movedDirection.x, movedDirection.y, movedDirection.z, tangent.w);
 	}
 	/// <summary>

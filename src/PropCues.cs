@@ -103,11 +103,11 @@ internal readonly struct SheetSwayShape
     internal static readonly SheetSwayShape Statue = new(new(-.175f, .15f, -.43f), new(.175f, .15f, -.43f), new(16f, 10.4f, 18.9f));
     internal static readonly SheetSwayShape Pillow = new(new(-.145f, .355f, -.195f), new(.145f, .355f, -.195f), new(12.755102f, 11.111111f, 16f));
 
-    private SheetSwayShape(Vector3 left, Vector3 right, Vector3 inverseRadii)
+    private SheetSwayShape(Vector3 left, Vector3 right, Vector3 inverseRadiiSquared)
     {
         LeftCenter = left;
         RightCenter = right;
-        inverseRadiiSquared = inverseRadii;
+        this.inverseRadiiSquared = inverseRadiiSquared;
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace CalsaRia;
 
-internal  static class WaveAsset
+internal static class WaveAsset
 {
     /// <summary>Load Briririx' 48kHz mono signed 16-bit WAV files.</summary>
     internal static AudioClip LoadMonoPcm(string path, float gain = 1f)
