@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
 
 namespace CalsaRia;

@@ -1,16 +1,10 @@
 using System;
-using System.Collections.Generic;
 using System.Collections;
 using System.IO;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
-using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.Networking;
 using REPOLib.Modules;
 
 namespace CalsaRia;
